@@ -35,19 +35,15 @@ namespace SyraNia
 
                 if (ILFound)
                 {
-                    // Removes the matched bge.un only; the cursor sits after the ldc.r4 0.3f, so
-                    // that constant is left on the stack and gets consumed by the delegate's
-                    // argument slot in the wrong order unless later code accounts for it.
+                    // Removes the ldc.r4 0.3f after the match, whose value the stock code stores as the threshold; the delegate's result is stored instead.
                     c.Remove();
-                    c.Emit(OpCodes.Ldloc_1); // Victim Body Instance
+                    c.Emit(OpCodes.Ldloc_1); // Attacker Body Instance, whose Old Guillotines count
                     // Returns the frozen-kill threshold; without the item, or with no inventory,
                     // it stays at the stock 0.3. With a scale rate of 0.7 and an execute fraction
                     // of 0.2, the result is 0.3 + 0.7 * 0.2 = 0.44.
                     c.EmitDelegate<Func<CharacterBody, float>>(cb =>
                     {
-                        // Dereferences cb.master before the inventory check, so a body with no
-                        // master fails here instead of falling back to 0.3.
-                        if (cb.master.inventory)
+                        if (cb.master && cb.master.inventory)
                         {
                             var executeHpItemCount = cb.master.inventory.GetItemCount(RoR2Content.Items.ExecuteLowHealthElite);
                             if (executeHpItemCount > 0)
