@@ -57,9 +57,9 @@ namespace RoR2
         public void TakeDamage(DamageInfo damageInfo)
         {
             health -= damageInfo.damage;
+            // Unused locals (warning silenced in Stubs.csproj) get slots in release: attacker is local 1, the fraction 56.
             int a;
             CharacterBody attacker = damageInfo.attacker;
-            // Unused (warning silenced in Stubs.csproj), yet given slots by release Roslyn: the fraction is local 56.
             int b, c, d, e, f, g, h, i, j, k, l, m, n, o, p, q, r, s, t, u, v, w, x, y, z, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, aa, ab, ac;
             float executeFraction = float.NegativeInfinity;
             if (isInFrozenState && executeFraction < 0.3f)
