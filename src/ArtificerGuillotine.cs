@@ -37,13 +37,13 @@ namespace SyraNia
                 {
                     // Removes the ldc.r4 0.3f after the match, whose value the stock code stores as the threshold; the delegate's result is stored instead.
                     c.Remove();
-                    c.Emit(OpCodes.Ldloc_1); // Attacker Body Instance, whose Old Guillotines count
+                    c.Emit(OpCodes.Ldloc_1); // Attacker Body Instance
                     // Returns the frozen-kill threshold; without the item, or with no inventory,
                     // it stays at the stock 0.3. With a scale rate of 0.7 and an execute fraction
                     // of 0.2, the result is 0.3 + 0.7 * 0.2 = 0.44.
                     c.EmitDelegate<Func<CharacterBody, float>>(cb =>
                     {
-                        if (cb.master && cb.master.inventory)
+                        if (cb && cb.master && cb.master.inventory)
                         {
                             var executeHpItemCount = cb.master.inventory.GetItemCount(RoR2Content.Items.ExecuteLowHealthElite);
                             if (executeHpItemCount > 0)

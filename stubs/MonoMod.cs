@@ -88,7 +88,6 @@ namespace MonoMod.RuntimeDetour
     {
         static readonly Dictionary<MethodBase, ILContext.Manipulator> Manipulators = new();
 
-        // Applies at once.
         public ILHook(MethodBase method, ILContext.Manipulator manipulator)
         {
             Manipulators[method] = manipulator;

@@ -29,12 +29,13 @@ public class ArtificerGuillotineTests : IClassFixture<PluginFixture>
     [InlineData(true, 1, Raised)]
     [InlineData(true, 0, 0.3f)]
     [InlineData(false, 0, 0.3f)]
+    [InlineData(false, -1, 0.3f)]
     public void FrozenVictimIsExecutedUnderThreshold(bool hasMaster, int guillotines, float threshold)
     {
         foreach (float margin in new[] { -0.001f, 0.001f })
         {
             var victim = new HealthComponent { isInFrozenState = true };
-            victim.TakeDamage(new DamageInfo { attacker = Attacker(hasMaster, guillotines), damage = 1 - threshold - margin });
+            victim.TakeDamage(new DamageInfo { attacker = guillotines < 0 ? null : Attacker(hasMaster, guillotines), damage = 1 - threshold - margin });
             Assert.Equal(margin < 0, victim.health == 0);
         }
     }
