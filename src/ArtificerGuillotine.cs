@@ -72,21 +72,21 @@ namespace SyraNia
                 if (ILDefaultFound)
                 {
                     
-                    var lblInjectedCode = c.DefineLabel();
+                    var lblSkipInjectedCode = c.DefineLabel();
                     // if(victimInfo.cullFraction != 0) // If no Freeze cull, don't bother
                     c.Emit(OpCodes.Ldloc_1); // Load 'victimInfo'
                     c.Emit(OpCodes.Ldfld, Reflection.GetFieldCached(typeof(HealthComponent.HealthBarValues), "cullFraction")); // Load 'victimInfo.cullfraction'
                     c.Emit(OpCodes.Ldc_R4, 0f);
                     // A zero cullFraction means the victim is not frozen, so the stock marker is
                     // kept.
-                    c.Emit(OpCodes.Beq_S, lblInjectedCode); // if cullFraction == 0, skip
+                    c.Emit(OpCodes.Beq_S, lblSkipInjectedCode); // if cullFraction == 0, skip
 
                     // if (viewerBody == null), skip
                     c.Emit(OpCodes.Ldarg_0); // Load this:RoR2.UI.HealthBar
                     c.Emit(OpCodes.Ldfld, Reflection.GetFieldCached(typeof(HealthBar), "viewerBody")); // Load Object viewerBody:RoR2.CharacterBody
                     // Unity's bool conversion also treats a destroyed viewerBody as null.
                     c.Emit(OpCodes.Call, typeof(UnityEngine.Object).GetMethod("op_Implicit", (System.Reflection.BindingFlags)(-1)));
-                    c.Emit(OpCodes.Brfalse_S, lblInjectedCode); // Skip if viewerBody = null
+                    c.Emit(OpCodes.Brfalse_S, lblSkipInjectedCode); // Skip if viewerBody = null
 
                     // cullFraction = 0.3f + viewerBody.executeEliteHealthFraction * scaleRate;
                     c.Emit(OpCodes.Ldarg_0); // Load this:RoR2.UI.HealthBar
@@ -103,7 +103,7 @@ namespace SyraNia
                     c.Emit(OpCodes.Stloc, il.Body.Variables[5]); // Store the result in the cullFraction local
 
                     // Both skip branches land here, leaving the stock cullFraction untouched.
-                    c.MarkLabel(lblInjectedCode);
+                    c.MarkLabel(lblSkipInjectedCode);
 
                 }
                 else {
